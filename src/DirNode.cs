@@ -1,0 +1,44 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace utilities
+{
+    /// <summary>
+    /// The file tree under a folder, read when the node is made.
+    /// </summary>
+    public class DirNode
+    {
+        private readonly List<string> files;
+        private readonly long size;
+
+        public DirNode(string folder)
+        {
+            Root = folder;
+            files = Directory.GetFiles(folder, "*", SearchOption.AllDirectories).ToList();
+            size = files.Sum(file => FileUtils.GetFileLength(file));
+        }
+
+        public string Root { get; private set; }
+
+        /// <summary>
+        /// Bytes of all files below the folder, at all depths.
+        /// </summary>
+        public long GetAllFileSize()
+        {
+            return size;
+        }
+
+        /// <summary>
+        /// All files below the folder: full paths, or paths relative to the folder.
+        /// </summary>
+        public List<string> GetAllFiles(bool relativePaths)
+        {
+            if (relativePaths)
+            {
+                return files.Select(file => file.Substring(Root.Length).TrimStart(Path.DirectorySeparatorChar)).ToList();
+            }
+            return new List<string>(files);
+        }
+    }
+}
