@@ -88,7 +88,7 @@ namespace QualaDor
         //and Last copy action ends at CompressProcessLastCopyActionEndPointPercentage with 100% overall progress
         private float _compressProcessPercentage = 0.99f;
         const float DEFAULT_COMPRESS_END_POINT_PERCENTAGE = 0.99f;
-        static readonly float DEFAULT_LAST_COPY_ACTION_END_POINT_PERCENTAGE = 0.9f;
+        static readonly float DEFAULT_LAST_COPY_ACTION_END_POINT_PERCENTAGE = 1.0f;
 
         public float CompressProcessEndPointPercentage
         {
@@ -850,7 +850,7 @@ namespace QualaDor
             lastZippedPercent = zippedPercent;
 
             // Adds the zip-building phase on top of the last item progress. Defaults give a factor
-            // of 0.9 - 0.99 = -0.09, so from 80% a zippedPercent of 50 reports 75.5%; changing
+            // of 1.0 - 0.99 = 0.01, so from 99% a zippedPercent of 100 reports 100%; changing
             // either end point changes this slope and its sign.
             float progressPercentage = copyEndProgress + zippedPercent * (CompressProcessLastCopyActionEndPointPercentage - CompressProcessEndPointPercentage);
 
