@@ -413,6 +413,7 @@ namespace QualaDor
             totoalBackupFilesSize = arg.Backupfiles_Size;
             backedUpFileSize = 0;
             failedBackupCnt = 0;
+            lastZippedPercent = 0;
 
             if (!arg.IsInplaceBackup)
             {
