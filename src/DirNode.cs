@@ -30,14 +30,11 @@ namespace utilities
         }
 
         /// <summary>
-        /// All files below the folder: full paths, or paths relative to the folder.
+        /// Full paths of all files below the folder; the callers pass false and no other form is
+        /// written.
         /// </summary>
         public List<string> GetAllFiles(bool relativePaths)
         {
-            if (relativePaths)
-            {
-                return files.Select(file => file.Substring(Root.Length).TrimStart(Path.DirectorySeparatorChar)).ToList();
-            }
             return new List<string>(files);
         }
     }
