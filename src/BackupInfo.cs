@@ -934,16 +934,15 @@ namespace QualaDor
                             continue;
                         }
 
-                        // The first user's LocationsFolder dictionary is shared by reference with
-                        // that user's cache, so keys added later for other users are also added to
-                        // the cached dictionary.
+                        // The first user's LocationsFolder dictionary is copied, so keys added
+                        // later for other users stay out of that user's cache.
                         info = new UserLibraryInfo
                         {
                             IsChecked = true,
                             Name = cache.LibarayName,
                             Size = 0,
                             Count = 0,
-                            LocationsFolder = cache.LocationsFolder,
+                            LocationsFolder = new Dictionary<string, DirNode>(cache.LocationsFolder),
                             Filelist = new List<string>(),
                         };
 

@@ -28,7 +28,6 @@ namespace Tests
             Assert.True(Machine.Started);
             for (int call = 0; call < 2; call++)
             {
-                // The second call sees the first user's folders holding the second user's folder too.
                 List<UserLibraryInfo> libraries = TorritixSupportInitializer.GetInstance().GetAllUsersLibInfo();
                 Assert.Equal(new[] { "Documents", "Music", "Pictures", "Videos" }, libraries.Select(library => library.Name));
                 UserLibraryInfo documents = libraries[0];
@@ -36,6 +35,8 @@ namespace Tests
                 Assert.Equal(33, documents.Size);
                 Assert.Equal(new[] { "list.txt", "report.txt" }, documents.Filelist.Select(Path.GetFileName));
             }
+            // Merging leaves the first user's own cache with that user's folder alone.
+            Assert.Single(BackupInfoCache.GetInstance().WinUsersCache[0].WindowsLibrariesStandardCache.Single(library => library.LibarayName == "Documents").LocationsFolder);
         }
 
         [Fact]
