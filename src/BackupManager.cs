@@ -488,6 +488,11 @@ namespace QualaDor
 
                     foreach (string file in backupFiles)
                     {
+                        if (backupWorker.CancellationPending)
+                        {
+                            e.Cancel = true;
+                            break;
+                        }
                         isFileExist = File.Exists(file);
 
                         // Splits on the volume separator, so a path without one leaves strarr with
@@ -544,9 +549,7 @@ namespace QualaDor
                     BackUpProgressChangedArgs eventArgs = new BackUpProgressChangedArgs();
                     if (backupWorker.CancellationPending)
                     {
-                        // Unlike the zip path, a cancel during a move leaves e.Cancel false, so
-                        // completion handlers see a normal finish.
-                        e.Cancel = false;
+                        e.Cancel = true;
                     }
                     else
                     {

@@ -114,6 +114,13 @@ namespace Tests
             Assert.Contains(Machine.Reports, report => report.Status == BACKUPSTATUS.CANCELLED);
             Assert.DoesNotContain(Machine.Reports, report => report.Status == BACKUPSTATUS.FILEADDED);
             Assert.False(File.Exists(archive));
+
+            // A move backup stops after the file it was moving.
+            files = Machine.MakeFiles(3, 10);
+            Machine.OnProgress = report => Machine.Manager.CancelWork();
+            Machine.Run(() => Machine.Manager.BackUpFile(Machine.NewFolder(), files, 30));
+            Assert.True(Machine.Completed.Cancelled);
+            Assert.True(File.Exists(files[1]) && File.Exists(files[2]));
         }
 
         [Fact]
