@@ -695,10 +695,15 @@ namespace QualaDor
                 System.Globalization.CultureInfo cultureInfo = utilities.UserPreference.GetSystemNonUnicodeLanguage();
                 if (cultureInfo == null)
                 {
-                    // If the system language lookup gives null, the mailbox locale is used; the
-                    // CultureInfo constructor throws rather than returning null, so the en-US
-                    // fallback below is never reached.
-                    cultureInfo = new System.Globalization.CultureInfo(Mailbox.MainMailBox.GetInstance().GetLocale());
+                    // If the system language lookup gives null, the mailbox locale is used; when
+                    // that is missing or no culture name, the en-US fallback below is used.
+                    try
+                    {
+                        cultureInfo = new System.Globalization.CultureInfo(Mailbox.MainMailBox.GetInstance().GetLocale());
+                    }
+                    catch (ArgumentException)
+                    {
+                    }
                 }
                 if (cultureInfo == null)
                 {

@@ -201,6 +201,21 @@ namespace Tests
             Assert.Equal("en-US", TorritixSupportFactoryUtils.Locale);
             Assert.Equal("7XK2QF3", TorritixSupportFactoryUtils.ServiceTag);
 
+            // With no system language and no valid locale in the mailbox, the locale is en-US.
+            string device = Path.Combine(Machine.Root, "device.xml");
+            string facts = File.ReadAllText(device);
+            File.WriteAllText(device, facts.Replace("<Language>en-US</Language>", ""));
+            Mailbox.MainMailBox.GetInstance().Locale = "no-such-locale";
+            try
+            {
+                Assert.Equal("en-US", TorritixSupportFactoryUtils.Locale);
+            }
+            finally
+            {
+                File.WriteAllText(device, facts);
+                Mailbox.MainMailBox.GetInstance().Dispose();
+            }
+
             Assert.False(TorritixSupportFactoryUtils.IsFactoryImagePresent);
             Directory.CreateDirectory(image);
             File.WriteAllText(Path.Combine(image, "install.swm"), "image");
