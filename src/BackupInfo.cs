@@ -845,9 +845,9 @@ namespace QualaDor
         public void Finalize()
         {
             LogWrapper.Logger.Info("Finalie the TorritixSupportInitizlizer: start to dispose the mailbox");
-            // mailbox is assigned only by InitProc, so this throws NullReferenceException if
-            // called before the background work has run.
-            mailbox.Dispose();
+            // mailbox is assigned only by InitProc, so there is none to dispose before the
+            // background work has run.
+            mailbox?.Dispose();
             LogWrapper.Logger.Info("Finalie the TorritixSupportInitizlizer: finish to dispose the mailbox");
             isIntialized = false;
         }
