@@ -341,6 +341,7 @@ namespace QualaDor
             {
                 FailurePhase = "Initiating";
                 LogWrapper.Logger.Fatal("[BackupManager.BackUpFile] failed to delete archive folder " + backup_archive + " : " + except.ToString());
+                return BACKUPSTATUS.FAILED;
             }
             lock(syncLock)
             {
