@@ -617,7 +617,7 @@ namespace QualaDor
                     {
                         conclusioneventArgs.BackupResult = BACKUPSTATUS.SUCCESS;
                     }
-                    backupConclusionWorker.ReportProgress((int)(10), conclusioneventArgs);
+                    backupConclusionWorker.ReportProgress(10, conclusioneventArgs);
                     Thread.Sleep(sleepTimeoutShort);
                     string sourceFolder = SOSUtils.GetBaseFolder();
                     if (backupConclusionWorker.CancellationPending)
@@ -664,7 +664,7 @@ namespace QualaDor
                 destAppFolder = Path.Combine(destFolder, "File_Restore.exe");
                 FileUtils.CopyFile(srcAppFolder, destAppFolder, true, true);
                 LogWrapper.Logger.Info("copied File_Restore.exe");
-                backupConclusionWorker.ReportProgress((int)(20), conclusionargs);
+                backupConclusionWorker.ReportProgress(20, conclusionargs);
                 Thread.Sleep(sleepTimeoutShort);
 
                 // copy File_Restore.exe.config
@@ -672,7 +672,7 @@ namespace QualaDor
                 destAppFolder = Path.Combine(destFolder, "File_Restore.exe.config");
                 FileUtils.CopyFile(srcAppFolder, destAppFolder, true, true);
                 LogWrapper.Logger.Info("copied File_Restore.exe.config");
-                backupConclusionWorker.ReportProgress((int)(30), conclusionargs);
+                backupConclusionWorker.ReportProgress(30, conclusionargs);
                 Thread.Sleep(sleepTimeoutShort);
 
                 // copy library for File_Restore.exe
@@ -680,7 +680,7 @@ namespace QualaDor
                 destAppFolder = Path.Combine(destFolder, "lib");
                 FileUtils.CopyDirectory(srcAppFolder, destAppFolder, null);
                 LogWrapper.Logger.Info("copied libraries for File_Restore.exe");
-                backupConclusionWorker.ReportProgress((int)(40), conclusionargs);
+                backupConclusionWorker.ReportProgress(40, conclusionargs);
                 Thread.Sleep(sleepTimeoutShort);
 
                 // copy .ico and AUTORUN.inf
@@ -706,7 +706,7 @@ namespace QualaDor
                     icosrcAppFolder = srcFolder + "apps\\bin\\Images\\SAOS.ico";
                     oldFileName = Path.Combine(logicalDriver, "SAOS.ico");
                 }
-                backupConclusionWorker.ReportProgress((int)(50), conclusionargs);
+                backupConclusionWorker.ReportProgress(50, conclusionargs);
                 Thread.Sleep(sleepTimeoutShort);
 
                 InfosrcAppFolder = srcFolder + "apps\\bin\\Images\\AUTORUN.inf";
@@ -718,7 +718,7 @@ namespace QualaDor
                     FileUtils.CopyFile(icosrcAppFolder, oldFileName, true, true);
                 }
 
-                backupConclusionWorker.ReportProgress((int)(60), conclusionargs);
+                backupConclusionWorker.ReportProgress(60, conclusionargs);
                 Thread.Sleep(sleepTimeoutShort);
 
                 if (!string.IsNullOrEmpty(InfosrcAppFolder) && File.Exists(InfosrcAppFolder))
@@ -726,7 +726,7 @@ namespace QualaDor
                     FileUtils.CopyFile(InfosrcAppFolder, newFileName, true, true);
                 }
 
-                backupConclusionWorker.ReportProgress((int)(70), conclusionargs);
+                backupConclusionWorker.ReportProgress(70, conclusionargs);
                 Thread.Sleep(sleepTimeoutShort);
 
                 if(!CopyReadme.CopyReadmeFile(Path.Combine(destFolder, "readme.html")))
@@ -742,7 +742,7 @@ namespace QualaDor
                 LogWrapper.Logger.Fatal("copyFilesWhenSuccess exception " + except.ToString());
             }
 
-            backupConclusionWorker.ReportProgress((int)(80), conclusionargs);
+            backupConclusionWorker.ReportProgress(80, conclusionargs);
             Thread.Sleep(sleepTimeoutShort);
 
             LogWrapper.Logger.Info("copyFilesWhenSuccess end");
