@@ -314,7 +314,7 @@ namespace QualaDor
             // second RunWorkerAsync throws.
             if (backupWorker.IsBusy)
             {
-                FailurePhase = "Initiating";
+                FailurePhase = BackupFailedPhase.INITIATING;
                 return BACKUPSTATUS.BUSY;
             }
             try
@@ -330,7 +330,7 @@ namespace QualaDor
                     }
                     else
                     {
-                        FailurePhase = "Initiating";
+                        FailurePhase = BackupFailedPhase.INITIATING;
                         return BACKUPSTATUS.DESTFILE_EXITS;
                     }
                 }
@@ -339,7 +339,7 @@ namespace QualaDor
             }
             catch (Exception except)
             {
-                FailurePhase = "Initiating";
+                FailurePhase = BackupFailedPhase.INITIATING;
                 LogWrapper.Logger.Fatal("[BackupManager.BackUpFile] failed to delete archive folder " + backup_archive + " : " + except.ToString());
                 return BACKUPSTATUS.FAILED;
             }
@@ -370,7 +370,7 @@ namespace QualaDor
         {
             if (backupWorker.IsBusy)
             {
-                FailurePhase = "FileCopying";
+                FailurePhase = BackupFailedPhase.FILE_COPYING;
                 return BACKUPSTATUS.BUSY;
             }
             lock (syncLock)
@@ -455,7 +455,7 @@ namespace QualaDor
                     }
                     else
                     {
-                        this.FailurePhase = "Compressing";
+                        this.FailurePhase = BackupFailedPhase.COMPRESSING;
 
                         // The value -2 is what marks a disk-full failure here; any other result is
                         // reported as a plain failure.
@@ -554,7 +554,7 @@ namespace QualaDor
                     }
                     else
                     {
-                        this.FailurePhase = "Compressing";
+                        this.FailurePhase = BackupFailedPhase.COMPRESSING;
 
                         eventArgs.status = BACKUPSTATUS.FAILED;
                         eventArgs.Message = except.ToString();
@@ -640,7 +640,7 @@ namespace QualaDor
             }
             catch (Exception except)
             {
-                this.FailurePhase = "Archiving";
+                this.FailurePhase = BackupFailedPhase.ARCHIVING;
                 LogWrapper.Logger.Fatal("BackupCompletedEventHandler failed with " + except.ToString());
             }
         }
@@ -738,7 +738,7 @@ namespace QualaDor
             }
             catch (Exception except)
             {
-                this.FailurePhase = "RestoreAppletCopying";
+                this.FailurePhase = BackupFailedPhase.RESTORE_APPLET_COPYING;
                 LogWrapper.Logger.Fatal("copyFilesWhenSuccess exception " + except.ToString());
             }
 
@@ -773,7 +773,7 @@ namespace QualaDor
                 }
                 else if (backupErrorPolicy.HasFlag(BACKUPERRORPOLICY.REPORTREASON))
                 {
-                    this.FailurePhase = "Compressing";
+                    this.FailurePhase = BackupFailedPhase.COMPRESSING;
                     eventArgs.status = BACKUPSTATUS.EXCEPTION;
                     eventArgs.LastBackupfile = itemName;
                     eventArgs.Message = itemException.ToString();
@@ -882,7 +882,7 @@ namespace QualaDor
                 {
                     LogWrapper.Logger.Fatal("Backup was abort as cannot detect the backup media: "+ System.IO.Path.GetPathRoot(zipFilePath) + "!");
                     eventArgs.LastBackupfile = itemName;
-                    this.FailurePhase = "Archiving";
+                    this.FailurePhase = BackupFailedPhase.ARCHIVING;
                     eventArgs.status = BACKUPSTATUS.FAILED;
                     cancelsave = true;
                 }
@@ -944,7 +944,7 @@ namespace QualaDor
             }
             catch(Exception e)
             {
-                this.FailurePhase = "HistoryUpdating";
+                this.FailurePhase = BackupFailedPhase.HISTORY_UPDATING;
                 LogWrapper.Logger.Fatal("[BackupExecutionPage.updateHistoryXMLInSOS] Failed to generate history manifest in Torritix support partition " + e.ToString());
             }
         }
