@@ -86,7 +86,7 @@ namespace QualaDor
 
         //Current Backup progress in the archive building process is from 0% to _compressProcessPercentage
         //and Last copy action ends at CompressProcessLastCopyActionEndPointPercentage with 100% overall progress
-        private float _compressProcessPercentage = 0.99f;
+        private float _compressProcessPercentage = DEFAULT_COMPRESS_END_POINT_PERCENTAGE;
         const float DEFAULT_COMPRESS_END_POINT_PERCENTAGE = 0.99f;
         static readonly float DEFAULT_LAST_COPY_ACTION_END_POINT_PERCENTAGE = 1.0f;
 
