@@ -906,9 +906,9 @@ namespace QualaDor
                 // Libraries from every user are merged by name, so one entry per library name sums
                 // the files of all users. A location path already added by an earlier user is
                 // skipped, so shared folders are counted once.
-                foreach(UserProfileCache UserStandardLibCache in backupInfoCache.WinUsersCache)
+                foreach(UserProfileCache userProfileCache in backupInfoCache.WinUsersCache)
                 {       
-                    foreach (WinUserLibraryCache cache in UserStandardLibCache.WindowsLibrariesStandardCache)
+                    foreach (WinUserLibraryCache cache in userProfileCache.WindowsLibrariesStandardCache)
                     {
                         // Comparison is by exact, case-sensitive name through string.Equals, so
                         // names that differ only in case give separate entries.
