@@ -686,7 +686,7 @@ namespace QualaDor
                 // copy .ico and AUTORUN.inf
                 string icosrcAppFolder;
                 string InfosrcAppFolder;
-                string oldFileName = string.Empty;
+                string icoDestFile = string.Empty;
                 // In UEFI mode the Alienware icon keeps its own name on the media; otherwise it is
                 // written as SAOS.ico, replacing the icon under that name.
                 if (Utils.IsAlienware())
@@ -694,28 +694,28 @@ namespace QualaDor
                     icosrcAppFolder = srcFolder + "apps\\bin\\Images\\SAOSAlienware.ico";
                     if (SOSUtils.SOSBootMode == SOSBootMode.UEFI)
                     {
-                        oldFileName = Path.Combine(logicalDriver, "SAOSAlienware.ico");
+                        icoDestFile = Path.Combine(logicalDriver, "SAOSAlienware.ico");
                     }
                     else
                     {
-                        oldFileName = Path.Combine(logicalDriver, "SAOS.ico");
+                        icoDestFile = Path.Combine(logicalDriver, "SAOS.ico");
                     }
                 }
                 else
                 {
                     icosrcAppFolder = srcFolder + "apps\\bin\\Images\\SAOS.ico";
-                    oldFileName = Path.Combine(logicalDriver, "SAOS.ico");
+                    icoDestFile = Path.Combine(logicalDriver, "SAOS.ico");
                 }
                 backupConclusionWorker.ReportProgress(50, conclusionargs);
                 Thread.Sleep(sleepTimeoutShort);
 
                 InfosrcAppFolder = srcFolder + "apps\\bin\\Images\\AUTORUN.inf";
 
-                string newFileName = Path.Combine(logicalDriver, "AUTORUN.inf");
+                string infDestFile = Path.Combine(logicalDriver, "AUTORUN.inf");
 
                 if (!string.IsNullOrEmpty(icosrcAppFolder) && File.Exists(icosrcAppFolder))
                 {
-                    FileUtils.CopyFile(icosrcAppFolder, oldFileName, true, true);
+                    FileUtils.CopyFile(icosrcAppFolder, icoDestFile, true, true);
                 }
 
                 backupConclusionWorker.ReportProgress(60, conclusionargs);
@@ -723,7 +723,7 @@ namespace QualaDor
 
                 if (!string.IsNullOrEmpty(InfosrcAppFolder) && File.Exists(InfosrcAppFolder))
                 {
-                    FileUtils.CopyFile(InfosrcAppFolder, newFileName, true, true);
+                    FileUtils.CopyFile(InfosrcAppFolder, infDestFile, true, true);
                 }
 
                 backupConclusionWorker.ReportProgress(70, conclusionargs);
@@ -930,12 +930,12 @@ namespace QualaDor
                               where reg.IsMatch(path.Name)
                               orderby path.LastWriteTime
                               select path;
-                var slt = history.ToList();
+                var historyFiles = history.ToList();
                 // Deletes just the oldest file when three or more exist, so with the new one
                 // written there are at most one more than before.
-                if (slt.Count >= 3)
+                if (historyFiles.Count >= 3)
                 {
-                    slt.First().Delete();
+                    historyFiles.First().Delete();
                 }
 
                 // The file name comes from CreateDate as given, so that value must be valid in a
